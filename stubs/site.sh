@@ -10,5 +10,5 @@ rm -rf "$dir"
 cp -a "$(dirname "$0")/site" "$dir"
 for name in Launcher Zallavik; do
   cp "$(command -v sleep)" "$dir/Application/$name"
-  ("$dir/Application/$name" infinity >/dev/null 2>&1 </dev/null & echo $!; exec >&-; wait) &
+  ("$dir/Application/$name" infinity >/dev/null 2>&1 </dev/null & echo $!; exec >&-; wait) 2>/dev/null &
 done
