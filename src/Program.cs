@@ -189,14 +189,11 @@ namespace SAT_Tools
                 p.StartInfo.FileName = "cmd.exe";
                 p.StartInfo.Arguments = "/k start /d " + _satToolsPath + "\\" + folder + " " + path;
                 p.Start();
-                // Kills every process named "cmd" on the machine, not only the one started above,
-                // including any console the technician has open; the 2.5 s sleep before each kill
-                // gives "start" time to launch the tool first.
-                foreach (var process in Process.GetProcessesByName("cmd"))
-                {
-                    Thread.Sleep(2500);
-                    process.Kill();
-                }
+                // Kills only the cmd started above, once the 2.5 s sleep has given "start" time to
+                // launch the tool.
+                Thread.Sleep(2500);
+                p.Kill();
+                p.Dispose();
             }
             catch (Exception)
             {

@@ -149,8 +149,13 @@ namespace SAT_Tools.Tests
         [Fact]
         public void UdpCalibratorStartsWithoutClosingOrCopyingAnything()
         {
+            // A command prompt of the technician's own, which the launcher must leave open.
+            var console = Process.Start(new ProcessStartInfo("bash", "-c 'cp \"$(command -v sleep)\" cmd && exec ./cmd infinity'") { WorkingDirectory = _site, UseShellExecute = false });
             string output = Launcher("7");
 
+            Assert.False(console.HasExited);
+            console.Kill();
+            Assert.DoesNotContain("Error", output);
             Assert.StartsWith("SMKBABEL_UDPCALIBRATOR.exe iniciado en ", ToolLog("SMKBABEL_UDPCALIBRATOR"));
             Assert.All(_standIns, pid => Assert.True(Running(pid)));
             Assert.DoesNotContain("cerrado", output);
