@@ -85,6 +85,8 @@ namespace SAT_Tools.Tests
                     if (read == PressAnyKey)
                     {
                         launcher.Kill();
+                        // Programs it started without waiting, such as Notepad, may still be writing to its output.
+                        launcher.StandardOutput.ReadToEnd();
                         break;
                     }
                 }
