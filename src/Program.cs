@@ -146,8 +146,8 @@ namespace SAT_Tools
         {   
             // Throws if the folder is missing; that exception is not caught here and ends the
             // program.
-            string[] validResourceForExecute = Directory.GetFiles(_satToolsPath + "\\external_resources");
-            foreach (var item in validResourceForExecute)
+            string[] externalResources = Directory.GetFiles(_satToolsPath + "\\external_resources");
+            foreach (var item in externalResources)
             {
                 try
                 {
